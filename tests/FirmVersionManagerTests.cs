@@ -1,0 +1,25 @@
+using Xunit;
+
+namespace ProXStreamFirmwareUpdateTool.Tests
+{
+    public class FirmVersionManagerTests
+    {
+        [Theory]
+        [InlineData("1.0.180.0", VerCheckResult.Same)]
+        [InlineData("1.0.170.0", VerCheckResult.Newer)]
+        [InlineData("1.0.190.0", VerCheckResult.Older)]
+        [InlineData("2.0.180.0", VerCheckResult.NoSupport)]
+        [InlineData("1.1.180.0", VerCheckResult.NoSupport)]
+        [InlineData("1.0.180.1", VerCheckResult.NoSupport)]
+        [InlineData("1.0.-1.0", VerCheckResult.VerGetError)]
+        [InlineData(null, VerCheckResult.VerGetError)]
+        public void CompVersionComparesTheDriveWithTheBundledFirmware(string current, VerCheckResult expected)
+        {
+            var manager = new FirmVersionManager("1.0.180.0");
+            if (current != null)
+                manager.CurrentFirmVer.Version = current;
+
+            Assert.Equal(expected, manager.CompVersion());
+        }
+    }
+}
