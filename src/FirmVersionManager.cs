@@ -121,6 +121,9 @@ namespace ProXStreamFirmwareUpdateTool
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.Arguments = ver.ToString();
                     process.Start();
+                    // Both pipes are drained, so output that fills one cannot block the helper.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     process.WaitForExit();
 
                     result = process.ExitCode;

@@ -342,6 +342,9 @@ namespace ProXStreamFirmwareUpdateTool
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.Arguments = "\"" + firmImgPath + "\"";
                     process.Start();
+                    // Both pipes are drained, so output that fills one cannot block the updater.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     // No timeout: the worker waits for as long as the updater runs.
                     process.WaitForExit();
 
