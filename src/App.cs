@@ -96,16 +96,16 @@ namespace ProXStreamFirmwareUpdateTool
             // WQL string literals are delimited by single quotes and use backslash as the escape,
             // so both are escaped; null becomes an empty string so Replace cannot throw.
             string escapedFileName = (appFileName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher searcher =
-                new ManagementObjectSearcher("SELECT * FROM Win32_Process Where Name = '" + escapedFileName + "'");
-
-            ManagementObjectCollection processes = searcher.Get();
+            using (ManagementObjectSearcher searcher =
+                new ManagementObjectSearcher("SELECT * FROM Win32_Process Where Name = '" + escapedFileName + "'"))
+            using (ManagementObjectCollection processes = searcher.Get())
             // The result includes this process itself, so only a count above one means another
             // copy; zero or one returns None.
             if (processes.Count > 1)
             {
                 // プロセスのリストを巡回し、自分では無いプロセスを探す。
                 foreach (ManagementObject obj in processes)
+                using (obj)
                 {
                     // 現在実行中のプロセス オーナー情報を取得
                     // プロセスが終了した際には情報が取得できないが、nullにならないので注意！

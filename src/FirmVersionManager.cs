@@ -108,10 +108,10 @@ namespace ProXStreamFirmwareUpdateTool
             // The exit code is the field value itself; up to three runs, retried on -1 or an
             // exception, and -1 is kept if none succeeds.
             for (int i = 0; i < 3; i++)
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
             {
                 try
                 {
-                    System.Diagnostics.Process process = new System.Diagnostics.Process();
                     process.StartInfo.FileName = path;
                     process.StartInfo.WorkingDirectory = Path.GetTempPath();
                     process.StartInfo.UseShellExecute = false;

@@ -318,6 +318,7 @@ namespace ProXStreamFirmwareUpdateTool
             // exit code is final either way. If all three attempts throw, e.Result stays null and
             // the completion handler reports failure.
             for (int i = 0; i < 3; i++)
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
             {
                 try
                 {
@@ -330,7 +331,6 @@ namespace ProXStreamFirmwareUpdateTool
                     // WWIN-182149対応
                     // firmupdate3.exeのフォルダ移設対応
                     //　ファーム展開先ファイルをfirmupdate3.exeの第2引数にセット
-                    System.Diagnostics.Process process = new System.Diagnostics.Process();
                     // Path and argument are quoted so a temp path containing spaces stays a single
                     // token.
                     process.StartInfo.FileName = "\"" + updateExePath + "\"";
