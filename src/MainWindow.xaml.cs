@@ -524,7 +524,7 @@ namespace ProXStreamFirmwareUpdateTool
             // IsVerGet is false if any of the four reads ended with -1.
             if (_versionManager.IsVerGet)
             {
-                CurrentFirmVer.Text = ver.ToString();
+                CurrentFirmVer.Text = ver;
                 switch (_versionManager.CompVersion())
                 {
                     case VerCheckResult.Same:

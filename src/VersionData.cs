@@ -42,7 +42,7 @@ namespace ProXStreamFirmwareUpdateTool
             set
             {
                 var vers = value.Split(new char[] { Delimiter });
-                Major1Version = int.Parse(vers[0]); ;
+                Major1Version = int.Parse(vers[0]);
                 Major2Version = int.Parse(vers[1]);
                 MinorVersion = int.Parse(vers[2]);
                 VendorVersion = int.Parse(vers[3]);
