@@ -132,10 +132,10 @@ namespace ProXStreamFirmwareUpdateTool
                                     continue;
                                 }
 
-                                Process appProces = Process.GetProcessById(processID);
-                                if (appProces != null)
+                                Process appProcess = Process.GetProcessById(processID);
+                                if (appProcess != null)
                                 {
-                                   otherProcess = appProces;
+                                   otherProcess = appProcess;
                                    break;
                                 }
                             }

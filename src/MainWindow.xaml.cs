@@ -183,10 +183,10 @@ namespace ProXStreamFirmwareUpdateTool
             base.OnSourceInitialized(e);
 
             // メッセージフック用の設定
-            WindowInteropHelper windowInteropHlper = new WindowInteropHelper(this);
+            WindowInteropHelper windowInteropHelper = new WindowInteropHelper(this);
             // The window handle exists only from OnSourceInitialized on, so the hook is attached
             // here.
-            HwndSource.FromHwnd(windowInteropHlper.Handle).AddHook(new HwndSourceHook(WndProc));
+            HwndSource.FromHwnd(windowInteropHelper.Handle).AddHook(new HwndSourceHook(WndProc));
         }
 
         /// <summary>
