@@ -23,10 +23,10 @@ namespace ProXStreamFirmwareUpdateTool
         private BackgroundWorker _firmBackgroundWorker;
 
         /// <summary> WndProcのXボタン押下メッセージ </summary>
-        private const int WM_SYSCOMMAND = 274;
+        private const int WM_SYSCOMMAND = 0x0112;
 
         /// <summary> WndProcのXボタンメッセージ </summary>
-        private const int SC_CLOSE = 61536;
+        private const int SC_CLOSE = 0xF060;
 
         /// <summary> firmupdate3.exe ファイル名</summary>
         private const string FIRM_UPDATE_EXE = "firmupdate3.exe";
